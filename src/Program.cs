@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 class Installer: Form{
- const string Host="https://app-downloads.example";
+ static readonly string Host=Environment.GetEnvironmentVariable("SATURN_MUSIC_HOST")??"https://app-downloads.example";
  string staging, installedExe;
  Label status=new Label{Dock=DockStyle.Fill,Text="Saturn Music 2.1.0\nУстановка в профиль пользователя. Личные файлы не отправляются.",Padding=new Padding(20)};
  Button install=new Button{Text="Скачать и установить",Dock=DockStyle.Bottom,Height=50};
@@ -67,7 +67,7 @@ class Installer: Form{
     // first because archives may omit directory entries.
     if(String.IsNullOrEmpty(e.Name))Directory.CreateDirectory(destination);else{Directory.CreateDirectory(Path.GetDirectoryName(destination));e.ExtractToFile(destination,true);}}
    string exe=Path.Combine(app,"SaturnMusic","SaturnMusic.exe");if(!File.Exists(exe))throw new Exception("Приложение отсутствует в архиве");
-   dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));dynamic link=shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Saturn Music.lnk"));
+   dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");dynamic link=shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Saturn Music.lnk"));
    link.TargetPath=exe;link.WorkingDirectory=Path.GetDirectoryName(exe);link.Description="Saturn Music";link.Save();installedExe=exe;
   }}
   finally{if(staging!=null&&Path.GetFullPath(staging).StartsWith(Path.GetFullPath(root)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)&&Directory.Exists(staging))Directory.Delete(staging,true);}
