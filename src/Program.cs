@@ -18,7 +18,7 @@ class Installer: Form{
   // After a successful install the button switches to launching the app instead of installing
   // again.
   if(installedExe!=null){Process.Start(new ProcessStartInfo(installedExe){UseShellExecute=true});return;}
-  install.Enabled=false;try{await System.Threading.Tasks.Task.Run(new Action(Run));status.Text="Saturn Music установлен. Ярлык создан на рабочем столе.";install.Text="Запустить";install.Enabled=true;}
+  install.Enabled=false;try{await System.Threading.Tasks.Task.Run(Run);status.Text="Saturn Music установлен. Ярлык создан на рабочем столе.";install.Text="Запустить";install.Enabled=true;}
   catch(Exception ex){status.Text="Установка не завершена: "+ex.Message;install.Enabled=true;}};}
  static string Hash(Stream s){using(var h=SHA256.Create()){return BitConverter.ToString(h.ComputeHash(s)).Replace("-","").ToLowerInvariant();}}
  /// <summary>
